@@ -1,0 +1,12 @@
+// Stand-in for the two HarmonyX members the plugin calls that Lib.Harmony (the real
+// package in use) lacks; both hand on to Lib.Harmony.
+using System;
+
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type) => harmony.CreateClassProcessor(type).Patch();
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
