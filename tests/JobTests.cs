@@ -102,7 +102,7 @@ namespace Marketplace.Tests
         [Fact]
         public void Buy_PaysFromBalanceThenCoinsAndPaysTheSellerLessTheFee()
         {
-            Do("config FeePercent 10", "login Alice", "key F7");
+            Do("config FeePercent 15", "login Alice", "key F7");
             Sell("Wood", 20, 7);
             H.Login("Bob");
             Do("key F7", "click BANK", "type 1 50", "click Deposit", "click BUY", "click Wood", "type 2 10");
@@ -118,9 +118,9 @@ namespace Marketplace.Tests
 
             H.Login("Alice");
             Do("key F7", "click BANK");
-            Assert.Contains("Balance: 63 coins", Screen());
-            Assert.StartsWith("Sale: Wood x10 | to Bob  ·  fee 7", Rows().Single());
-            Assert.EndsWith("| +63", Rows().Single());
+            Assert.Contains("Balance: 60 coins", Screen()); // 70 less 15 %, rounded down
+            Assert.StartsWith("Sale: Wood x10 | to Bob  ·  fee 10", Rows().Single());
+            Assert.EndsWith("| +60", Rows().Single());
         }
 
         [Fact]
