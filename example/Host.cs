@@ -68,7 +68,7 @@ namespace Marketplace.Example
         }
 
         /// <summary>Runs one frame.</summary>
-        public void Frame() => Engine.Step(FrameTime);
+        private void Frame() => Engine.Step(FrameTime);
 
         public void Login(string name)
         {

@@ -139,8 +139,8 @@ public class ZNet : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-    private void Start() => instance = this;
+    // the world's start, where the plugin registers its messages
+    private void Start() { }
 }
 
 public class ItemDrop : MonoBehaviour
