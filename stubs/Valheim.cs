@@ -243,19 +243,16 @@ public class Inventory
             item.m_stack -= move;
             if (item.m_stack == 0) return true;
         }
-        while (item.m_stack > 0)
+        while (item.m_stack > item.m_shared.m_maxStackSize)
         {
-            ItemDrop.ItemData piece = item;
-            if (item.m_stack > item.m_shared.m_maxStackSize)
-            {
-                piece = item.Clone();
-                piece.m_stack = item.m_shared.m_maxStackSize;
-            }
-            item.m_stack -= piece == item ? 0 : piece.m_stack;
+            ItemDrop.ItemData piece = item.Clone();
+            piece.m_stack = item.m_shared.m_maxStackSize;
+            item.m_stack -= piece.m_stack;
             piece.m_gridPos = EmptySlot();
             m_inventory.Add(piece);
-            if (piece == item) break;
         }
+        item.m_gridPos = EmptySlot();
+        m_inventory.Add(item);
         return true;
     }
 
