@@ -80,10 +80,9 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => BoxedValue.ToString();
 
-        public void SetSerializedValue(string value)
-        {
-            BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, value, true) : Convert.ChangeType(value, SettingType);
-        }
+        public void SetSerializedValue(string value) => BoxedValue = Parse(value);
+
+        internal object Parse(string value) => SettingType.IsEnum ? Enum.Parse(SettingType, value, true) : Convert.ChangeType(value, SettingType);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -98,7 +97,7 @@ namespace BepInEx.Configuration
             get => m_value;
             set
             {
-                if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
+                value = Clamp(value);
                 if (Equals(m_value, value)) return;
                 m_value = value;
                 File.Save();
@@ -106,7 +105,10 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void Load(T value) => m_value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+        private T Clamp(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+
+        /// <summary>Sets the value read from the file, without saving or raising SettingChanged.</summary>
+        internal void Load(T value) => m_value = Clamp(value);
     }
 
     public class ConfigFile
@@ -135,13 +137,14 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, File = this };
-            entry.Load(defaultValue);
-            Entries.Add(entry);
+            T value = defaultValue;
             if (m_stored.TryGetValue(section + "|" + key, out string stored))
             {
-                try { entry.SetSerializedValue(stored); }
-                catch (Exception) { entry.Load(defaultValue); }
+                try { value = (T)entry.Parse(stored); }
+                catch (Exception) { } // an unreadable value keeps the default
             }
+            entry.Load(value);
+            Entries.Add(entry);
             Save();
             return entry;
         }
