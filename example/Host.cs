@@ -176,6 +176,7 @@ namespace Marketplace.Example
 
         public string Click(string text)
         {
+            if (text.Length == 0) throw new ArgumentException("TEXT is missing");
             List<Button> buttons = Visible<Button>(_gui.transform).OrderBy(b => IsRow(b.transform)).ToList();
             Button hit = buttons.FirstOrDefault(b => string.Equals(Label(b), text, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(b => Label(b).StartsWith(text, StringComparison.OrdinalIgnoreCase));

@@ -73,7 +73,9 @@ namespace Marketplace
             }
             catch (Exception e)
             {
-                // Keep a copy of the unreadable file instead of discarding it.
+                // Keep a copy of the unreadable file instead of discarding it, and start empty, not from part of it.
+                Listings.Clear();
+                Accounts.Clear();
                 string broken = _path + ".broken-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
                 Plugin.Log.LogError("Could not load " + _path + " — copy saved as " + broken + ". " + e);
                 try { File.Copy(_path, broken, true); } catch { }

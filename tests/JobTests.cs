@@ -97,6 +97,12 @@ namespace Marketplace.Tests
             Assert.StartsWith("Wood | x20", Rows().Single());
             Do("click BUY");
             Assert.Equal("Wood | x20  ·  Your listing | 3", Rows().Single());
+
+            // a client that doesn't know its server keeps the item
+            ZNet.m_isServer = false;
+            Sell("Wood", 5, 3);
+            Assert.Contains("Not connected to the marketplace server.", Screen());
+            Assert.Equal(30, Count("Wood"));
         }
 
         [Fact]
@@ -115,6 +121,10 @@ namespace Marketplace.Tests
             Assert.Contains("Balance: 0 coins", Screen());
             Assert.StartsWith("Purchase: Wood x10 | from Alice", Rows()[0]);
             Assert.EndsWith("| -70", Rows()[0]);
+            ZNet.m_isServer = false;
+            Do("click BUY", "click Wood", "type 2 1", "click Buy for 7");
+            Assert.Contains("Not connected to the marketplace server.", Screen());
+            Assert.Equal(130, Count("Coins"));
 
             H.Login("Alice");
             Do("key F7", "click BANK");
@@ -168,6 +178,11 @@ namespace Marketplace.Tests
             Assert.Contains("Balance: 0 coins", Screen());
             string[] rows = Rows().Select(r => r.Split(" | ")[0] + " " + r.Split(" | ")[2]).ToArray();
             Assert.Equal(new[] { "Withdrawal -170", "Withdrawal -30", "Deposit +150", "Deposit +50" }, rows);
+
+            ZNet.m_isServer = false;
+            Do("type 1 10", "click Deposit");
+            Assert.Contains("Not connected to the marketplace server.", Screen());
+            Assert.Equal(200, Count("Coins"));
         }
 
         [Fact]

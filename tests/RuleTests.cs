@@ -146,6 +146,15 @@ namespace Marketplace.Tests
             Assert.Contains("There are no listings yet.", Screen());
             string broken = Directory.GetFiles(Path.GetDirectoryName(SavePath), Host.World + ".dat.broken-*").Single();
             Assert.Equal(new byte[] { 2, 0, 0, 0, 9 }, File.ReadAllBytes(broken));
+
+            // a save that breaks after its listings: none of it is kept
+            Do("key F7");
+            Restart();
+            WriteSave(new[] { Listing("Alice", "Wood", 20, 3, 1) });
+            File.WriteAllBytes(SavePath, File.ReadAllBytes(SavePath)[..^4]);
+            H.Login("Alice");
+            Do("key F7", "click BUY");
+            Assert.Contains("There are no listings yet.", Screen());
         }
 
         [Fact]

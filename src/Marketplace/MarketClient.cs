@@ -30,6 +30,12 @@ namespace Marketplace
             get { return Time.time < BusyUntil; }
         }
 
+        // Whether a request can reach the server; checked before goods leave the inventory.
+        private static bool Connected
+        {
+            get { return ZRoutedRpc.instance != null && Rpc.ServerId() != 0; }
+        }
+
         public static void Reset()
         {
             HasData = false;
@@ -101,6 +107,7 @@ namespace Marketplace
             Player p = Player.m_localPlayer;
             if (p == null) return Loc.T("c_no_player");
             if (Busy) return Loc.T("c_busy");
+            if (!Connected) return Loc.T("c_no_server");
             Inventory inv = p.GetInventory();
             if (item == null || !inv.ContainsItem(item)) return Loc.T("c_item_gone");
             if (p.IsItemEquiped(item)) return Loc.T("c_unequip");
@@ -129,6 +136,7 @@ namespace Marketplace
             Player p = Player.m_localPlayer;
             if (p == null) return Loc.T("c_no_player");
             if (Busy) return Loc.T("c_busy");
+            if (!Connected) return Loc.T("c_no_server");
             if (v.Data.SellerId == MyId) return Loc.T("c_own");
             if (amount < 1 || amount > v.Data.Item.Stack) return Loc.T("c_bad_amount");
             long total = (long)v.Data.Price * amount;
@@ -171,6 +179,7 @@ namespace Marketplace
             Player p = Player.m_localPlayer;
             if (p == null) return Loc.T("c_no_player");
             if (Busy) return Loc.T("c_busy");
+            if (!Connected) return Loc.T("c_no_server");
             if (amount < 1) return Loc.T("c_bad_amount");
             if (CountCoins() < amount) return Loc.T("c_no_coins_inv");
             // Not capacity-checked: coins move from the inventory into the account.
@@ -245,6 +254,7 @@ namespace Marketplace
             catch (Exception e)
             {
                 Plugin.Log.LogError("Error reading marketplace data: " + e);
+                Reset(); // no half-read lists
             }
             BusyUntil = 0f;
             MarketUI.OnDataChanged();

@@ -395,6 +395,7 @@ namespace Marketplace
             { "hud_prefix", "Marketplace: {0}" },
             // client side
             { "c_no_player", "No character." },
+            { "c_no_server", "Not connected to the marketplace server." },
             { "c_busy", "Wait for the server to respond." },
             { "c_item_gone", "This item is no longer in your inventory." },
             { "c_unequip", "Unequip this item first." },
@@ -533,6 +534,7 @@ namespace Marketplace
             { "unknown_prefab", "Nie znam przedmiotu {0} — brak moda?" },
             { "hud_prefix", "Targowisko: {0}" },
             { "c_no_player", "Brak postaci." },
+            { "c_no_server", "Brak połączenia z serwerem targowiska." },
             { "c_busy", "Poczekaj na odpowiedź serwera." },
             { "c_item_gone", "Tego przedmiotu nie ma już w ekwipunku." },
             { "c_unequip", "Najpierw zdejmij ten przedmiot." },
