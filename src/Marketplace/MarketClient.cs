@@ -48,9 +48,8 @@ namespace Marketplace
 
         private static void Send(string method, params object[] args)
         {
-            long server = Rpc.ServerId();
-            if (ZRoutedRpc.instance == null || server == 0) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(server, method, args);
+            if (!Connected) return;
+            ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerId(), method, args);
         }
 
         public static void RequestData()
