@@ -198,12 +198,12 @@ namespace Marketplace
             pkg.Write(key);
             pkg.Write(args.Length);
             foreach (object a in args) pkg.Write(a == null ? "" : a.ToString());
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Marketplace_Result", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc.Result, pkg);
         }
 
         private static void BroadcastChanged()
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Marketplace_Changed");
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc.Changed);
         }
 
         private static void SendBack(long target, long coins, ItemRecord item)
@@ -212,7 +212,7 @@ namespace Marketplace
             pkg.Write(coins);
             pkg.Write(item != null ? 1 : 0);
             if (item != null) item.Write(pkg);
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Marketplace_Deliver", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc.Deliver, pkg);
         }
 
         private static void DeliverItems(long pid, long target)
@@ -224,7 +224,7 @@ namespace Marketplace
             foreach (ItemRecord r in a.Items) r.Write(pkg);
             a.Items.Clear();
             Save(); // persist the items are gone from the mail pile
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Marketplace_Deliver", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc.Deliver, pkg);
         }
 
         private static bool IsBlocked(string prefab)
@@ -289,7 +289,7 @@ namespace Marketplace
             if (a != null) foreach (ItemRecord r in a.Items) r.Write(pkg);
             pkg.Write(a != null ? a.History.Count : 0);
             if (a != null) foreach (HistoryEntry h in a.History) h.Write(pkg);
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Marketplace_Data", pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc.Data, pkg);
         }
 
         public static void RPC_Create(long sender, ZPackage pkg)

@@ -54,7 +54,7 @@ namespace Marketplace
 
         public static void RequestData()
         {
-            Send("Marketplace_RequestData");
+            Send(Rpc.RequestData);
         }
 
         // Localized item name; quality is shown explicitly for tiered items.
@@ -126,7 +126,7 @@ namespace Marketplace
             rec.Write(pkg);
             pkg.Write(price);
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Create", pkg);
+            Send(Rpc.Create, pkg);
             return null;
         }
 
@@ -153,7 +153,7 @@ namespace Marketplace
             pkg.Write(v.Data.Price);
             pkg.Write(fromInventory);
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Buy", pkg);
+            Send(Rpc.Buy, pkg);
             return null;
         }
 
@@ -161,7 +161,7 @@ namespace Marketplace
         {
             if (Busy) return Loc.T("c_busy");
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Cancel", v.Data.Id);
+            Send(Rpc.Cancel, v.Data.Id);
             return null;
         }
 
@@ -169,7 +169,7 @@ namespace Marketplace
         {
             if (Busy) return Loc.T("c_busy");
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Claim");
+            Send(Rpc.Claim);
             return null;
         }
 
@@ -184,7 +184,7 @@ namespace Marketplace
             // Not capacity-checked: coins move from the inventory into the account.
             p.GetInventory().RemoveItem("$item_coins", amount);
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Deposit", amount);
+            Send(Rpc.Deposit, amount);
             return null;
         }
 
@@ -198,7 +198,7 @@ namespace Marketplace
             long capacity = CoinCapacity();
             if (capacity < amount) return Loc.T("c_no_space", amount, capacity);
             BusyUntil = Time.time + 5f;
-            Send("Marketplace_Withdraw", amount);
+            Send(Rpc.Withdraw, amount);
             return null;
         }
 
