@@ -229,7 +229,7 @@ namespace Marketplace
 
         private static bool IsBlocked(string prefab)
         {
-            if (prefab == "Coins") return true;
+            if (prefab == Rpc.CoinsPrefab) return true;
             string b = Plugin.BlockedItems.Value;
             if (string.IsNullOrEmpty(b)) return false;
             foreach (string s in b.Split(','))

@@ -181,7 +181,7 @@ namespace Marketplace
 
         private static void Build()
         {
-            GameObject coinPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
+            GameObject coinPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Rpc.CoinsPrefab) : null;
             if (coinPrefab != null) _coinSprite = coinPrefab.GetComponent<ItemDrop>().m_itemData.GetIcon();
 
             _root = GUIManager.Instance.CreateWoodpanel(GUIManager.CustomGUIFront.transform,
@@ -506,7 +506,7 @@ namespace Marketplace
         {
             if (it == null || it.m_dropPrefab == null) return false;      // items that cannot exist again are off
             if (it.m_equipped || p.IsItemEquiped(it)) return false;
-            if (it.m_shared.m_name == "$item_coins") return false;
+            if (it.m_shared.m_name == Rpc.CoinsName) return false;
             return true;
         }
 

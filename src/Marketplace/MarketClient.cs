@@ -78,7 +78,7 @@ namespace Marketplace
         {
             Player p = Player.m_localPlayer;
             if (p == null) return 0;
-            return p.GetInventory().CountItems("$item_coins", -1);
+            return p.GetInventory().CountItems(Rpc.CoinsName, -1);
         }
 
         // Total number of coins the player's inventory could still hold
@@ -88,14 +88,14 @@ namespace Marketplace
         {
             Player p = Player.m_localPlayer;
             if (p == null || ObjectDB.instance == null) return 0;
-            GameObject prefab = ObjectDB.instance.GetItemPrefab("Coins");
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Rpc.CoinsPrefab);
             if (prefab == null) return 0;
             int maxStack = Math.Max(1, prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
             Inventory inv = p.GetInventory();
             long cap = (long)inv.GetEmptySlots() * maxStack;
             foreach (ItemDrop.ItemData coins in inv.GetAllItems())
             {
-                if (coins.m_shared.m_name == "$item_coins" && coins.m_stack < maxStack)
+                if (coins.m_shared.m_name == Rpc.CoinsName && coins.m_stack < maxStack)
                     cap += maxStack - coins.m_stack;
             }
             return cap;
@@ -145,7 +145,7 @@ namespace Marketplace
 
             int fromInventory = (int)Math.Max(0, total - Balance);
             if (fromInventory > 0)
-                p.GetInventory().RemoveItem("$item_coins", fromInventory);
+                p.GetInventory().RemoveItem(Rpc.CoinsName, fromInventory);
 
             ZPackage pkg = new ZPackage();
             pkg.Write(v.Data.Id);
@@ -182,7 +182,7 @@ namespace Marketplace
             if (amount < 1) return Loc.T("c_bad_amount");
             if (CountCoins() < amount) return Loc.T("c_no_coins_inv");
             // Not capacity-checked: coins move from the inventory into the account.
-            p.GetInventory().RemoveItem("$item_coins", amount);
+            p.GetInventory().RemoveItem(Rpc.CoinsName, amount);
             BusyUntil = Time.time + 5f;
             Send(Rpc.Deposit, amount);
             return null;
@@ -314,7 +314,7 @@ namespace Marketplace
 
         private static bool GiveCoins(Player p, long amount)
         {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab("Coins");
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Rpc.CoinsPrefab);
             if (prefab == null) return false;
             ItemDrop.ItemData proto = prefab.GetComponent<ItemDrop>().m_itemData;
             int maxStack = Math.Max(1, proto.m_shared.m_maxStackSize);
