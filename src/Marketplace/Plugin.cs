@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Marketplace
 {
-    [BepInPlugin("jalvazo.valheim.marketplace", "Marketplace", PluginVersion)]
+    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     public class Plugin : BaseUnityPlugin
