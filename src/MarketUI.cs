@@ -885,7 +885,7 @@ namespace Marketplace
         private static long ServerNow()
         {
             return MarketClient.ServerNowTicks +
-                   (long)((UnityEngine.Time.realtimeSinceStartup - MarketClient.ReceivedAt) * 10000000f);
+                   (long)((UnityEngine.Time.realtimeSinceStartup - MarketClient.ReceivedAt) * TimeSpan.TicksPerSecond);
         }
 
         private static string Ago(ListingView v)
