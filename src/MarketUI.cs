@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace Marketplace
 {
